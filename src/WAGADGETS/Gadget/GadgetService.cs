@@ -92,7 +92,7 @@ namespace Renmeno.WebAccess.Gadget
                 List<Job> jobs = WAAPIEntry.Context.Jobs.GetJobs(filter,
                     new string[] {"ИД", "SBRSE_JobKind", "SBRSE_JobSubject", "SBRSE_JobIsRead", "SBRSE_JobState", "SBRSE_JobPerformer", "Author", "Importance", "StandardRoute", "StartDate", "FinalDate"}).ToList();
 
-                TimeSpan endDayTImeSpan = new TimeSpan(23, 59, 59);
+                TimeSpan endDayTimeSpan = new TimeSpan(23, 59, 59);
                 TimeSpan startDayTimeSpan = new TimeSpan(0, 0, 0);
 
                 //заполняем тему, признак прочитанности и тип записи в справочнике Работа для каждого задания
@@ -119,7 +119,7 @@ namespace Renmeno.WebAccess.Gadget
                     {
                         if (jobInfo.Deadline.TimeOfDay.CompareTo(startDayTimeSpan) == 0)
                         {
-                            jobInfo.Deadline = jobInfo.Deadline.Add(endDayTImeSpan);
+                            jobInfo.Deadline = jobInfo.Deadline.Add(endDayTimeSpan);
                         }
                         jobInfo.Expired = jobInfo.Deadline.CompareTo(DateTime.Now) < 0;
                     }
