@@ -59,7 +59,7 @@ namespace Renmeno.WebAccess.Gadget
                         {
                             foundUsers.Clear();
                             foreach (var item in usersSubRecords.Select(x => x.get_Requisites(Constants.REPLACEABLE_USER_REQUISITE_NAME).ReferenceRecord.ID)
-                                                             .Select(performerId => WAAPIEntry.Context.Users.GetUserByID(performerId)))
+                                                             .Select(replaceableUserId => WAAPIEntry.Context.Users.GetUserByID(replaceableUserId)))
                             {
                                 foundUsers.Add(item);
                                 users.Add(item);
