@@ -104,14 +104,14 @@ namespace Renmeno.WebAccess.Gadget
                     jobInfo.Subject = item.Subject;
                     jobInfo.IsRead = item.IsRead;
                     jobInfo.Created = item.Created;
-                    jobInfo.Deadline = ((CustomWork) item).Deadline;
-                    jobInfo.AuthorID = ((EDMSObject) item).Author.ID;
-                    jobInfo.AuthorName = ((EDMSObject) item).Author.FullName;
+                    jobInfo.Deadline = item.Deadline;
+                    jobInfo.AuthorID = item.Author.ID;
+                    jobInfo.AuthorName = item.Author.FullName;
                     if (item.StandardRoute != null)
                     {
                         jobInfo.StandardRouteName = item.StandardRoute.Name;
                     }
-                    jobInfo.Importance = ((CustomWork) item).Importance;
+                    jobInfo.Importance = item.Importance;
                     jobInfo.PerformerID = item.Performer.ID;
                     jobInfo.PerformerName = item.Performer.FullName;
 
